@@ -124,7 +124,7 @@ namespace Telranor
 		public string GetDefaulDirectoryToMonitor(bool create)
         {
 			string directory = GetPhilipsConverterServiceDirectory(create);
-			directory += @"\Monitored Folder";
+			directory = Path.Combine(directory, "Monitored Folder");
             if(create)
             {
                 Directory.CreateDirectory(directory);
@@ -135,14 +135,14 @@ namespace Telranor
 		private string GetPhilipsConverterServiceDirectory(bool create)
         {
 			string directory = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-			directory += @"\BraneZa";
+			directory = Path.Combine(directory, "BraneZa");
 
             if(create)
             {
                 Directory.CreateDirectory(directory);
             }
 
-			directory += @"\Philips Ecg Converter Service";
+			directory = Path.Combine(directory, "Philips Ecg Converter Service");
 
             if(create)
             {
@@ -157,7 +157,7 @@ namespace Telranor
 			// Passing false is enough here because CreateDirectory below also creates any missing
 			// parent folders.
 			string directory = GetPhilipsConverterServiceDirectory(false);
-			directory += @"\Local Data Store";
+			directory = Path.Combine(directory, "Local Data Store");
             if(create)
             {
                 Directory.CreateDirectory(directory);
@@ -172,11 +172,11 @@ namespace Telranor
 			// the DataSDKConfig.xml file. (Take note the whole thing is case sensitive!) 
 			
 			string windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System);
-			string configFile = windowsDirectory + @"\DataSDKConfig.xml";
+			string configFile = Path.Combine(windowsDirectory, "DataSDKConfig.xml");
 			
 			string localDataDirectory = GetLocalDataStoreDirectory(false);
-			// The folder is written into the XML with a trailing backslash.
-			string escapedLocalDataDirectory = localDataDirectory + @"\";
+			// The folder is written into the XML with a trailing directory separator.
+			string escapedLocalDataDirectory = localDataDirectory + Path.DirectorySeparatorChar;
 			
 			if(File.Exists(configFile))
             {
