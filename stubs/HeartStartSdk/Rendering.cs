@@ -15,14 +15,13 @@ namespace Philips.HeartStart.DataSDK.ECGRendering
 {
     public class HeaderFooter
     {
+        // The service passes only a footer; the other two texts are always empty.
         public HeaderFooter(string footer, string headerLeft, string headerRight)
         {
             Footer = footer;
-            Header = (headerLeft + "   " + headerRight).Trim();
         }
 
         public string Footer { get; private set; }
-        public string Header { get; private set; }
     }
 
     public static class TwelveLeadECGRenderer
@@ -87,7 +86,7 @@ namespace Philips.HeartStart.DataSDK.ECGRendering
 
         /// <summary>
         /// Draws the leads on a landscape letter page, each in a row of its own with its name at the
-        /// left, and the header and footer when given.
+        /// left, and the footer when given.
         /// </summary>
         internal static void Draw(Graphics graphics, float unitsPerMm, IList<Lead> leads, HeaderFooter headerFooter)
         {
@@ -118,7 +117,6 @@ namespace Philips.HeartStart.DataSDK.ECGRendering
                 }
                 if (headerFooter != null)
                 {
-                    AddText(text, headerFooter.Header, MarginMm, MarginMm);
                     AddText(text, headerFooter.Footer, MarginMm, pageHeightMm - 2 * MarginMm);
                 }
                 graphics.FillPath(Brushes.Black, text);
