@@ -74,8 +74,10 @@ namespace Telranor
 		{
 			// Starts the service right after install instead of waiting for a reboot; the name
 			// must match the ServiceName set above.
-			ServiceController serviceController = new ServiceController(serviceInstaller1.ServiceName); 
-			serviceController.Start();
+			using (ServiceController serviceController = new ServiceController(serviceInstaller1.ServiceName))
+			{
+				serviceController.Start();
+			}
 		}
 
 		#endregion
