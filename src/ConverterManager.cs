@@ -418,7 +418,7 @@ namespace Telranor
 			
 			// default fields
 			returnValue._imageFormat = ImageFormat.Tiff;
-			returnValue._imageDpi = 300; // just default
+			returnValue._imageDpi = Philips12Lead.DEFAULT_DPI; // just default
 			returnValue._isToBePrinted = false;
 			returnValue._printerName = "";
 			returnValue._footerText = "";
