@@ -61,7 +61,7 @@ namespace Telranor
         private void Init()
         {
             // doesn't have the display component, since it is a Windows Service
-       		string directoryToMonitor = GetDefaulDirectoryToMonitor(true); // Create directory monitor if necessary
+       		string directoryToMonitor = GetDefaultDirectoryToMonitor(true); // Create directory monitor if necessary
 
             _logger.Log(LogLevel.Info, "--------------------------------------------------------------------");
             _logger.Log(LogLevel.Info, "Philips Converter Started.");
@@ -121,7 +121,7 @@ namespace Telranor
 		/// Gives CommonApplicationData\BraneZa\Philips Ecg Converter Service\Monitored Folder;
 		/// with create set, each level is created, and existing folders are left as they are.
 		/// </summary>
-		public string GetDefaulDirectoryToMonitor(bool create)
+		public string GetDefaultDirectoryToMonitor(bool create)
         {
 			string directory = GetPhilipsConverterServiceDirectory(create);
 			directory = Path.Combine(directory, "Monitored Folder");

@@ -32,13 +32,13 @@ namespace Telranor
             return true;
         }
 
-        public bool Display(string filePath, ECG12LeadControl ecG12LeadControl)
+        public bool Display(string filePath, ECG12LeadControl ecg12LeadControl)
         {
             ITwelveLeadXfer xfer = Get12LeadXfer(filePath);
 
             if (IsTransferValid(xfer))
             {
-                ecG12LeadControl.Set12LeadSource(xfer.DataStream);
+                ecg12LeadControl.Set12LeadSource(xfer.DataStream);
                 return true;
             }
 
