@@ -176,7 +176,7 @@ namespace Telranor
 			
 			string localDataDirectory = GetLocalDataStoreDirectory(false);
 			// The folder is written into the XML with a trailing directory separator.
-			string escapedLocalDataDirectory = localDataDirectory + Path.DirectorySeparatorChar;
+			string localDataDirectoryWithSeparator = localDataDirectory + Path.DirectorySeparatorChar;
 			
 			if(File.Exists(configFile))
             {
@@ -188,7 +188,7 @@ namespace Telranor
 			builder.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8"" ?>");
 			builder.AppendLine(@"<HeartStartDataSDK>");
 			builder.AppendLine(@"  <Configuration>");
-			builder.AppendLine(@"    <LocalDataStore>" + escapedLocalDataDirectory + @"</LocalDataStore>");
+			builder.AppendLine(@"    <LocalDataStore>" + localDataDirectoryWithSeparator + @"</LocalDataStore>");
 			builder.AppendLine(@"  </Configuration>");
 			builder.AppendLine(@"</HeartStartDataSDK>");
 
