@@ -30,19 +30,24 @@ namespace Philips.HeartStart.DataSDK.ECGRendering
         internal const float PageHeightInches = 8.5f;
         private const float MarginMm = 10f;
         private const float NameWidthMm = 15f;
-        private static readonly object PrintLock = new object();
+        // One page at a time: concurrent text drawing crashes libgdiplus, and concurrent print jobs
+        // corrupt the Hashtable in which Mono's printing keeps its printer list.
+        private static readonly object DrawingLock = new object();
 
         public static bool CreateImage(string path, ITwelveLeadXfer xfer, HeaderFooter headerFooter, int dpi, ImageFormat imageFormat)
         {
-            using (Bitmap page = new Bitmap((int)(PageWidthInches * dpi), (int)(PageHeightInches * dpi)))
+            lock (DrawingLock)
             {
-                page.SetResolution(dpi, dpi);
-                using (Graphics graphics = Graphics.FromImage(page))
+                using (Bitmap page = new Bitmap((int)(PageWidthInches * dpi), (int)(PageHeightInches * dpi)))
                 {
-                    graphics.Clear(Color.White);
-                    Draw(graphics, dpi / 25.4f, xfer.DataStream, headerFooter);
+                    page.SetResolution(dpi, dpi);
+                    using (Graphics graphics = Graphics.FromImage(page))
+                    {
+                        graphics.Clear(Color.White);
+                        Draw(graphics, dpi / 25.4f, xfer.DataStream, headerFooter);
+                    }
+                    page.Save(path, imageFormat);
                 }
-                page.Save(path, imageFormat);
             }
             return true;
         }
@@ -59,9 +64,7 @@ namespace Philips.HeartStart.DataSDK.ECGRendering
 
         public static void Print(ITwelveLeadXfer xfer, HeaderFooter headerFooter, string printerName)
         {
-            // One job at a time: Mono's printing keeps its printer list in a Hashtable that
-            // concurrent jobs corrupt.
-            lock (PrintLock)
+            lock (DrawingLock)
             {
                 using (PrintDocument document = CreatePrintDocument(xfer, headerFooter, printerName))
                 {
